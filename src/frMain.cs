@@ -25,7 +25,7 @@ namespace ecl4.connect {
         private IEcl4Controller _controller;
         private bool _netScan;
 
-        private readonly string IpRNDIS = "192.168.111.1";
+        private readonly string IpRNDIS = Properties.Settings.Default.IpRNDIS;
 
         private ServiceProvider _sp;
         private ILogger _logger;
@@ -54,14 +54,14 @@ namespace ecl4.connect {
             }
         }
         private void miExit_Click(object sender, EventArgs e) {
+            niTray.Visible = false;
             Close();
         }
 
         private void frMain_Load(object sender, EventArgs e) {
             // The form starts hidden, and the tray icon is the only visible part of the program.
             niTray.Visible = true;
-            Hide();
-            Visible = false;
+            BeginInvoke((Action)Hide);
         }
 
         private void InitBL() {
@@ -149,11 +149,11 @@ namespace ecl4.connect {
         }
 
         private void NotifyInfo(string p) {
-            niTray.ShowBalloonTip(15000, "Информация", p, ToolTipIcon.Info);
+            BeginInvoke((Action)(() => niTray.ShowBalloonTip(15000, "Информация", p, ToolTipIcon.Info)));
         }
         private void NotifyError(string p) {
             _logger.LogError(p);
-            niTray.ShowBalloonTip(15000, "Ошибка", p, ToolTipIcon.Error);
+            BeginInvoke((Action)(() => niTray.ShowBalloonTip(15000, "Ошибка", p, ToolTipIcon.Error)));
         }
 
         private void DownDevice(NetworkAddress na, IPAddress lostIP, string type) {

@@ -12,5 +12,13 @@ namespace ecl4.connect.Properties {
                 return defaultInstance;
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("192.168.111.1")]
+        public string IpRNDIS {
+            get {
+                return ((string)(this["IpRNDIS"]));
+            }
+        }
     }
 }

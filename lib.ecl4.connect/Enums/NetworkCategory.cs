@@ -1,4 +1,4 @@
-namespace ecl4.connect.Enums {
+namespace lib.ecl4.connect.Enums {
     /// <summary>
     /// Public is 0, Private 1 and DomainAuthenticated 2; Unknown is -1.
     /// </summary>
