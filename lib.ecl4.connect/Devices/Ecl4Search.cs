@@ -15,7 +15,7 @@ namespace lib.ecl4.connect.Devices {
     /// without one.
     /// </summary>
     internal class Ecl4Search {
-        public const int Port = 50100;
+        private const int Port = 50100;
         private const int RoundMs = 2000;
         private static readonly byte[] Query = Encoding.ASCII.GetBytes("ECL4?");
 

@@ -78,36 +78,29 @@ namespace lib.ecl4.connect.Services {
             return _addresses.Values.ToArray();
         }
 
-        /// <summary>
-        /// One server an address; a second start for the same address changes nothing.
-        /// </summary>
         public void StartDhcp(NetworkAddress na, DhcpPool pool) {
-            lock (_dhcpServers) {
-                var key = na.Address.ToString();
-                if (_dhcpServers.ContainsKey(key))
-                    return;
-                try {
-                    _dhcpServers[key] = new DhcpServer(na.Address, pool, (ip, mac) => AssignedIP?.Invoke(na, ip, mac), _logger);
-                    _logger.LogInformation("DHCP started on {0}", na.Address);
-                }
-                catch (Exception ex) {
-                    _logger.LogError(ex, "DHCP start error on " + na.Address);
-                }
-            }
+            StartOnce(_dhcpServers, na, "DHCP", () => new DhcpServer(na.Address, pool, (ip, mac) => AssignedIP?.Invoke(na, ip, mac), _logger));
         }
 
         public void StartEcl4Discovery(NetworkAddress na) {
-            lock (_searches) {
+            StartOnce(_searches, na, "ECL4 search", () => new Ecl4Search(na.Address, (ip, type) => UpDevice?.Invoke(na, ip, type),
+                (ip, type) => DownDevice?.Invoke(na, ip, type), _logger));
+        }
+
+        /// <summary>
+        /// One of each an address: a second start for the same address changes nothing.
+        /// </summary>
+        private void StartOnce<T>(Dictionary<string, T> running, NetworkAddress na, string what, Func<T> start) {
+            lock (running) {
                 var key = na.Address.ToString();
-                if (_searches.ContainsKey(key))
+                if (running.ContainsKey(key))
                     return;
                 try {
-                    _searches[key] = new Ecl4Search(na.Address, (ip, type) => UpDevice?.Invoke(na, ip, type),
-                        (ip, type) => DownDevice?.Invoke(na, ip, type), _logger);
-                    _logger.LogInformation("ECL4 search started on {0}", na.Address);
+                    running[key] = start();
+                    _logger.LogInformation("{0} started on {1}", what, na.Address);
                 }
                 catch (Exception ex) {
-                    _logger.LogError(ex, "ECL4 search start error on " + na.Address);
+                    _logger.LogError(ex, what + " start error on " + na.Address);
                 }
             }
         }
