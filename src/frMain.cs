@@ -128,12 +128,14 @@ namespace ecl4.connect {
             var browsers = new string[] { "Chrome", "Edge" };
             var browserRegPath = @"SOFTWARE\Clients\StartMenuInternet";
             // OpenSubKey returns null when the key is absent, and GetSubKeyNames then throws.
-            var browserList = Registry.LocalMachine.OpenSubKey(browserRegPath).GetSubKeyNames();
+            string[] browserList;
+            using (var key = Registry.LocalMachine.OpenSubKey(browserRegPath))
+                browserList = key.GetSubKeyNames();
             foreach (var br in browsers) {
                 if (StartInBrowser(foundIP, browserRegPath, browserList, br))
                     return;
             }
-            Process.Start("http://" + foundIP.ToString());
+            Process.Start("http://" + foundIP.ToString())?.Dispose();
         }
         private static bool StartInBrowser(IPAddress foundIP, string regPath, string[] browsers, string name) {
             var path = @"shell\open\command";
@@ -143,8 +145,10 @@ namespace ecl4.connect {
             if (brw == null)
                 return false;
             regPath = System.IO.Path.Combine(regPath, brw, path);
-            var br = Registry.LocalMachine.OpenSubKey(regPath).GetValue(null).ToString();
-            Process.Start(br, "http://" + foundIP.ToString());
+            string br;
+            using (var key = Registry.LocalMachine.OpenSubKey(regPath))
+                br = key.GetValue(null).ToString();
+            Process.Start(br, "http://" + foundIP.ToString())?.Dispose();
             return true;
         }
 
