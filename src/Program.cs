@@ -1,5 +1,3 @@
-#define file_serial_logger
-
 using ecl4.connect.Notifications;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

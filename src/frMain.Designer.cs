@@ -1,6 +1,3 @@
-using lib.ecl4.connect.Interfaces;
-using lib.ecl4.connect.Services;
-
 namespace ecl4.connect
 {
     partial class frMain

@@ -17,7 +17,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Windows.Forms;
-using ADP = System.Net.IPEndPoint;
 
 namespace ecl4.connect {
     public partial class frMain : Form {
@@ -35,7 +34,7 @@ namespace ecl4.connect {
         /// The constructor binds loopback port 54321, so a second copy started while this one runs
         /// fails here; Program.SendMsg posts to this port.
         /// </summary>
-        private UdpClient _loopUdp = new UdpClient(new ADP(LOOPBACK, 54321));
+        private UdpClient _loopUdp = new UdpClient(new IPEndPoint(LOOPBACK, 54321));
 
         public frMain(ServiceProvider sp) {
             _sp = sp;
@@ -102,7 +101,7 @@ namespace ecl4.connect {
 
             // Re-arming the receive after each datagram keeps the listener alive; without it only
             // the first message would ever be shown.
-            socket.BeginReceive(new AsyncCallback(OnUdpData), socket); ;
+            socket.BeginReceive(new AsyncCallback(OnUdpData), socket);
         }
 
         private void AssignedIP(NetworkAddress na, string ipAdd, string macId) {
