@@ -70,8 +70,8 @@ namespace ecl4.connect {
             _controller.UpAdapter += TryUpNetAdapter;
             _controller.DownAdapter += DownNetAdapter;
 
-            _controller.UpIPAdress += UpIPAdress;
-            _controller.DownIPAdress += DownIPAdress;
+            _controller.UpIPAddress += UpIPAddress;
+            _controller.DownIPAddress += DownIPAddress;
 
             _controller.UpDevice += UpDevice;
             _controller.DownDevice += DownDevice;
@@ -113,7 +113,7 @@ namespace ecl4.connect {
             // Only a device that passes IsNormUI gets a browser window; any other found device
             // raises error u1.
             if (_controller.IsNormUI(foundIP)) {
-                StartBrouser(foundIP);
+                StartBrowser(foundIP);
             }
             else {
                 NotifyError(Notifications.Error.Code1);
@@ -123,7 +123,7 @@ namespace ecl4.connect {
         /// Chrome is tried first, then Edge, and the system default handler for http is used only
         /// if neither is registered.
         /// </summary>
-        private static void StartBrouser(IPAddress foundIP) {
+        private static void StartBrowser(IPAddress foundIP) {
             var browsers = new string[] { "Chrome", "Edge" };
             var browserRegPath = @"SOFTWARE\Clients\StartMenuInternet";
             // OpenSubKey returns null when the key is absent, and GetSubKeyNames then throws.
@@ -163,7 +163,7 @@ namespace ecl4.connect {
             _logger.LogInformation("Device down {0}[{1}]", lostIP, na.Address);
         }
 
-        private void UpIPAdress(NetworkAddress na) {
+        private void UpIPAddress(NetworkAddress na) {
             _logger.LogInformation("IP up {0}: {1}", na.Address, na.InterfaceId);
             // With network search on, every address that comes up is scanned, not only the USB
             // link.
@@ -181,7 +181,7 @@ namespace ecl4.connect {
             _controller.StartEcl4Discovery(na);
         }
 
-        private void DownIPAdress(NetworkAddress na) {
+        private void DownIPAddress(NetworkAddress na) {
             _logger.LogInformation("IP down {0}: {1}", na.Address, na.InterfaceId);
         }
 
@@ -265,15 +265,15 @@ namespace ecl4.connect {
         /// The flag is cleared before the loop so addresses coming up during the stop are not
         /// scanned.
         /// </summary>
-        private void StopNetObcerve() {
+        private void StopNetObserve() {
             _netScan = false;
-            foreach (var na in _controller.GetNetworkAdresses()) {
+            foreach (var na in _controller.GetNetworkAddresses()) {
                 _controller.StopEcl4Discovery(na);
             }
         }
         private void StartNetObserve() {
             _netScan = true;
-            foreach (var na in _controller.GetNetworkAdresses()) {
+            foreach (var na in _controller.GetNetworkAddresses()) {
                 _controller.StartEcl4Discovery(na);
             }
         }
@@ -287,7 +287,7 @@ namespace ecl4.connect {
                 StartNetObserve();
             }
             else {
-                StopNetObcerve();
+                StopNetObserve();
             }
         }
     }

@@ -41,18 +41,18 @@ namespace ecl4.connect.Tests {
             var controller = NewController();
             var events = new ConcurrentQueue<string>();
             controller.UpAdapter += na => events.Enqueue("adapter up " + na.InterfaceName);
-            controller.UpIPAdress += na => events.Enqueue("up " + na.Address);
-            controller.DownIPAdress += na => events.Enqueue("down " + na.Address);
+            controller.UpIPAddress += na => events.Enqueue("up " + na.Address);
+            controller.DownIPAddress += na => events.Enqueue("down " + na.Address);
             controller.StartNetworkDiscovery();
             Assert.Contains("adapter up lo", events);
             Assert.Contains("up 127.0.0.1", events);
-            Assert.Contains(controller.GetNetworkAdresses(), na => na.Address.Equals(IPAddress.Loopback) && na.InterfaceId == "lo");
+            Assert.Contains(controller.GetNetworkAddresses(), na => na.Address.Equals(IPAddress.Loopback) && na.InterfaceId == "lo");
 
             Process.Start("ip", "addr add 127.0.0.77/32 dev lo").WaitForExit();
             WaitFor(() => events.Contains("up 127.0.0.77"));
             Process.Start("ip", "addr del 127.0.0.77/32 dev lo").WaitForExit();
             WaitFor(() => events.Contains("down 127.0.0.77"));
-            Assert.DoesNotContain(controller.GetNetworkAdresses(), na => na.Address.ToString() == "127.0.0.77");
+            Assert.DoesNotContain(controller.GetNetworkAddresses(), na => na.Address.ToString() == "127.0.0.77");
         }
 
         [Fact]

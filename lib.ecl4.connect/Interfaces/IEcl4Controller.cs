@@ -6,8 +6,8 @@ namespace lib.ecl4.connect.Interfaces {
     public interface IEcl4Controller {
         event NetworkAdapterHandler UpAdapter;
         event NetworkAdapterHandler DownAdapter;
-        event NetworkAddressHandler UpIPAdress;
-        event NetworkAddressHandler DownIPAdress;
+        event NetworkAddressHandler UpIPAddress;
+        event NetworkAddressHandler DownIPAddress;
         event DeviceHandler UpDevice;
         event DeviceHandler DownDevice;
         event AssignedIPHandler AssignedIP;
@@ -16,7 +16,7 @@ namespace lib.ecl4.connect.Interfaces {
         /// Raises the adapters and IPv4 addresses that are up now, then those that come and go.
         /// </summary>
         void StartNetworkDiscovery();
-        NetworkAddress[] GetNetworkAdresses();
+        NetworkAddress[] GetNetworkAddresses();
         void StartDhcp(NetworkAddress na, DhcpPool pool);
         void StartEcl4Discovery(NetworkAddress na);
         void StopEcl4Discovery(NetworkAddress na);

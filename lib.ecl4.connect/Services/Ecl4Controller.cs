@@ -15,8 +15,8 @@ namespace lib.ecl4.connect.Services {
     public class Ecl4Controller : IEcl4Controller {
         public event NetworkAdapterHandler UpAdapter;
         public event NetworkAdapterHandler DownAdapter;
-        public event NetworkAddressHandler UpIPAdress;
-        public event NetworkAddressHandler DownIPAdress;
+        public event NetworkAddressHandler UpIPAddress;
+        public event NetworkAddressHandler DownIPAddress;
         public event DeviceHandler UpDevice;
         public event DeviceHandler DownDevice;
         public event AssignedIPHandler AssignedIP;
@@ -60,10 +60,10 @@ namespace lib.ecl4.connect.Services {
                 _adapters = adapters;
                 _addresses = addresses;
                 // Addresses go down before their adapter, and come up after it.
-                foreach (var na in Missing(oldAddresses, addresses)) DownIPAdress?.Invoke(na);
+                foreach (var na in Missing(oldAddresses, addresses)) DownIPAddress?.Invoke(na);
                 foreach (var na in Missing(oldAdapters, adapters)) DownAdapter?.Invoke(na);
                 foreach (var na in Missing(adapters, oldAdapters)) UpAdapter?.Invoke(na);
-                foreach (var na in Missing(addresses, oldAddresses)) UpIPAdress?.Invoke(na);
+                foreach (var na in Missing(addresses, oldAddresses)) UpIPAddress?.Invoke(na);
             }
             catch (Exception ex) {
                 _logger.LogError(ex, "Network poll error");
@@ -74,7 +74,7 @@ namespace lib.ecl4.connect.Services {
             return from.Where(p => !other.ContainsKey(p.Key)).Select(p => p.Value).ToList();
         }
 
-        public NetworkAddress[] GetNetworkAdresses() {
+        public NetworkAddress[] GetNetworkAddresses() {
             return _addresses.Values.ToArray();
         }
 
