@@ -52,8 +52,8 @@ namespace ecl4.connect
             }
         }
 
-        private static void SendMsg(string v) {
-            var data = Encoding.UTF8.GetBytes(v);
+        private static void SendMsg(string message) {
+            var data = Encoding.UTF8.GetBytes(message);
             var socket = new UdpClient();
             socket.Send(data, data.Length, "127.0.0.1", 54321);
         }

@@ -151,12 +151,12 @@ namespace ecl4.connect {
             return true;
         }
 
-        private void NotifyInfo(string p) {
-            BeginInvoke((Action)(() => niTray.ShowBalloonTip(15000, "Информация", p, ToolTipIcon.Info)));
+        private void NotifyInfo(string message) {
+            BeginInvoke((Action)(() => niTray.ShowBalloonTip(15000, "Информация", message, ToolTipIcon.Info)));
         }
-        private void NotifyError(string p) {
-            _logger.LogError(p);
-            BeginInvoke((Action)(() => niTray.ShowBalloonTip(15000, "Ошибка", p, ToolTipIcon.Error)));
+        private void NotifyError(string message) {
+            _logger.LogError(message);
+            BeginInvoke((Action)(() => niTray.ShowBalloonTip(15000, "Ошибка", message, ToolTipIcon.Error)));
         }
 
         private void DownDevice(NetworkAddress na, IPAddress lostIP, string type) {
